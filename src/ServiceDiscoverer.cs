@@ -100,6 +100,40 @@ public partial class ServiceDiscoverer
     DiscoveringServices<ServiceAttribute>(defaultLifetime);
   }
 
+  private void DiscoveringMultiServices<TAttribute>(ServiceLifetime defaultLifetime) where TAttribute : MultiServiceAttribute
+  {
+    // As for hosted services, only attributes declared directly on the type count.
+    foreach (var type in Context.GetAllowedTypesForSearchingServicesDefinition().Where(t => t.GetCustomAttributes(typeof(TAttribute), false).Any()))
+    {
+      var lifetime = type.GetCustomAttribute<TAttribute>(false).Lifetime ?? defaultLifetime;
+
+      if (type.IsGenericType)
+      {
+        DiscoveringMultiServiceGenericType(type, lifetime);
+        continue;
+      }
+
+      var implementationsTypes = SearchNonGenericImplementations(type).ToArray();
+      _multiServiceTypes[type] = implementationsTypes;
+
+      foreach (var implementationType in implementationsTypes) DiscoveringImplementation(type, lifetime, implementationType, false);
+    }
+  }
+
+  private void DiscoveringServices<TAttribute>(ServiceLifetime defaultLifetime) where TAttribute : ServiceAttribute
+  {
+    foreach (var type in Context.GetAllowedTypesForSearchingServicesDefinition().Where(t => t.GetCustomAttributes(typeof(TAttribute), false).Any()))
+    {
+      var attribute = type.GetCustomAttribute<TAttribute>(false);
+      var lifetime  = attribute.Lifetime ?? defaultLifetime;
+
+      if (type.IsGenericType)
+        DiscoveringGenericType(type, lifetime, attribute.Optional);
+      else
+        DiscoveringImplementation(type, lifetime, SearchNonGenericImplementation(type), attribute.Optional);
+    }
+  }
+
   private void DiscoveringGenericType(Type type, ServiceLifetime lifetime, bool optional)
   {
     var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).ToArray().Select(SearchValidArguments).ToArray();
