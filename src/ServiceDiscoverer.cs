@@ -71,10 +71,13 @@ public partial class ServiceDiscoverer
 
       while (arguments != null)
       {
-        // Here the open definition is used with the arguments, so every generic implementation
-        // that closes to a compatible type is registered.
-        foreach (var implementationType in SearchGenericImplementations(type, arguments))
-          DiscoveringHostedServiceGeneric(implementationType);
+        // The definition is closed first, as for single services, so the search matches generic
+        // implementations that close to it; a combination that breaks a constraint is skipped.
+        var definitionType = type.TryMakeGenericType(arguments);
+
+        if (definitionType != null)
+          foreach (var implementationType in SearchGenericImplementations(definitionType, arguments))
+            DiscoveringHostedServiceGeneric(implementationType);
 
         arguments = combinator.GetNext();
       }

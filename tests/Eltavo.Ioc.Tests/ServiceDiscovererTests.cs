@@ -97,6 +97,11 @@ public class Heartbeat : IHostedService
 }
 
 [HostedService]
+public class Worker<T> : Heartbeat where T : IEntity
+{
+}
+
+[HostedService]
 public class NotHosted
 {
 }
@@ -149,11 +154,11 @@ public class ServiceDiscovererTests
   [Fact]
   public void HostedServicesAreCollected()
   {
-    var discoverer = Discoverer(typeof(Heartbeat));
+    var discoverer = Discoverer(typeof(Heartbeat), typeof(Worker<>), typeof(IEntity), typeof(User), typeof(Order));
 
     discoverer.DiscoveringHostedServices();
 
-    Assert.Equal([typeof(Heartbeat)], discoverer.HostedServices);
+    Assert.Equal([typeof(Heartbeat), typeof(Worker<Order>), typeof(Worker<User>)], discoverer.HostedServices.OrderBy(t => t.ToString()));
     Assert.Throws<ArgumentException>(() => Discoverer(typeof(NotHosted)).DiscoveringHostedServices());
   }
 }
