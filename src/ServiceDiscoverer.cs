@@ -192,9 +192,16 @@ public partial class ServiceDiscoverer
 
     while (arguments != null)
     {
-      // Unlike the single-service path, closing is not guarded, so a combination that breaks a
-      // constraint throws.
-      var definitionType            = type.MakeGenericType(arguments);
+      // As on the single-service path, a combination that breaks a constraint can't close and is
+      // skipped.
+      var definitionType = type.TryMakeGenericType(arguments);
+
+      if (definitionType == null)
+      {
+        arguments = combinator.GetNext();
+        continue;
+      }
+
       var validImplementationsTypes = SearchNonGenericImplementations(definitionType).ToList();
       validImplementationsTypes.AddRange(SearchGenericImplementations(definitionType, arguments));
 

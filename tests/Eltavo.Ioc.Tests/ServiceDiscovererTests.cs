@@ -88,6 +88,20 @@ public class UserHandler : IHandler<User>
 {
 }
 
+[MultiService]
+public interface IReferenceHandler<T> where T : class
+{
+}
+
+public class ReferenceHandler<T> : IReferenceHandler<T> where T : class
+{
+}
+
+public enum Color
+{
+  Red
+}
+
 [HostedService]
 public class Heartbeat : IHostedService
 {
@@ -149,6 +163,12 @@ public class ServiceDiscovererTests
     Assert.Contains(typeof(IStep), discoverer.FoundSingletonServices.Keys);
     Assert.Equal([typeof(LogHandler<User>), typeof(UserHandler)], discoverer.MultiServiceTypes[typeof(IHandler<User>)].OrderBy(t => t.Name));
     Assert.Equal([typeof(LogHandler<Order>)], discoverer.MultiServiceTypes[typeof(IHandler<Order>)]);
+
+    // A struct candidate breaks the class constraint, so only that combination is skipped.
+    var constrained = Discoverer(typeof(IReferenceHandler<>), typeof(ReferenceHandler<>), typeof(Color), typeof(User));
+    constrained.DiscoveringMultiServices();
+    Assert.Equal([typeof(IReferenceHandler<User>)], constrained.MultiServiceTypes.Keys);
+    Assert.Equal([typeof(ReferenceHandler<User>)], constrained.MultiServiceTypes[typeof(IReferenceHandler<User>)]);
   }
 
   [Fact]
