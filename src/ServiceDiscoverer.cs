@@ -67,6 +67,9 @@ public partial class ServiceDiscoverer
       var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).ToArray().Select(SearchValidArguments).ToArray();
       var combinator           = new TypeCombinator(argumentsConstraints);
 
+      // As for single services, a parameter with no candidate type leaves no combination.
+      if (argumentsConstraints.Any(a => !a.Any())) return;
+
       var arguments = combinator.GetNext();
 
       while (arguments != null)
@@ -187,6 +190,9 @@ public partial class ServiceDiscoverer
   {
     var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).ToArray().Select(SearchValidArguments).ToArray();
     var combinator           = new TypeCombinator(argumentsConstraints);
+
+    // As for single services, a parameter with no candidate type leaves no combination.
+    if (argumentsConstraints.Any(a => !a.Any())) return;
 
     var arguments = combinator.GetNext();
 

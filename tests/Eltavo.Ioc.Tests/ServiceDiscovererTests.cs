@@ -97,6 +97,12 @@ public class ReferenceHandler<T> : IReferenceHandler<T> where T : class
 {
 }
 
+// No scanned type is IDisposable, so TKey has no candidate while T has some.
+[MultiService]
+public interface IPairHandler<TKey, T> where TKey : IDisposable where T : IEntity
+{
+}
+
 public enum Color
 {
   Red
@@ -112,6 +118,11 @@ public class Heartbeat : IHostedService
 
 [HostedService]
 public class Worker<T> : Heartbeat where T : IEntity
+{
+}
+
+[HostedService]
+public class PairWorker<TKey, T> : Heartbeat where TKey : IDisposable where T : IEntity
 {
 }
 
@@ -169,6 +180,11 @@ public class ServiceDiscovererTests
     constrained.DiscoveringMultiServices();
     Assert.Equal([typeof(IReferenceHandler<User>)], constrained.MultiServiceTypes.Keys);
     Assert.Equal([typeof(ReferenceHandler<User>)], constrained.MultiServiceTypes[typeof(IReferenceHandler<User>)]);
+
+    // A parameter with no candidate leaves no combination to close.
+    var unmatched = Discoverer(typeof(IPairHandler<,>), typeof(User));
+    unmatched.DiscoveringMultiServices();
+    Assert.Empty(unmatched.MultiServiceTypes);
   }
 
   [Fact]
@@ -180,5 +196,9 @@ public class ServiceDiscovererTests
 
     Assert.Equal([typeof(Heartbeat), typeof(Worker<Order>), typeof(Worker<User>)], discoverer.HostedServices.OrderBy(t => t.ToString()));
     Assert.Throws<ArgumentException>(() => Discoverer(typeof(NotHosted)).DiscoveringHostedServices());
+
+    var unmatched = Discoverer(typeof(PairWorker<,>), typeof(User));
+    unmatched.DiscoveringHostedServices();
+    Assert.Empty(unmatched.HostedServices);
   }
 }
