@@ -64,7 +64,7 @@ public partial class ServiceDiscoverer
     {
       // One candidate list per generic parameter, each holding non-generic, non-interface types
       // that satisfy all of that parameter's constraints.
-      var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).ToArray().Select(SearchValidArguments).ToArray();
+      var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).Select(SearchValidArguments).ToArray();
       var combinator           = new TypeCombinator(argumentsConstraints);
 
       // As for single services, a parameter with no candidate type leaves no combination.
@@ -142,7 +142,7 @@ public partial class ServiceDiscoverer
 
   private void DiscoveringGenericType(Type type, ServiceLifetime lifetime, bool optional)
   {
-    var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).ToArray().Select(SearchValidArguments).ToArray();
+    var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).Select(SearchValidArguments).ToArray();
 
     // If any parameter has no candidate type, no closed combination exists, so the type is
     // skipped.
@@ -188,7 +188,7 @@ public partial class ServiceDiscoverer
 
   private void DiscoveringMultiServiceGenericType(Type type, ServiceLifetime lifetime)
   {
-    var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).ToArray().Select(SearchValidArguments).ToArray();
+    var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).Select(SearchValidArguments).ToArray();
     var combinator           = new TypeCombinator(argumentsConstraints);
 
     // As for single services, a parameter with no candidate type leaves no combination.
@@ -301,10 +301,8 @@ public partial class ServiceDiscoverer
 
     public TypeCombinator(Type[][] elements)
     {
+      // A new array is all zeros, so the walk starts at the first combination.
       _currentIndexes = new int[elements.Length];
-
-      // make sure to start with [0,0,0, ...]
-      for (var i = 0; i < _currentIndexes.Length; i++) _currentIndexes[i] = 0;
 
       _elements = elements;
     }

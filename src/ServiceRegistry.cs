@@ -52,12 +52,12 @@ public class ServiceRegistry
     public IEnumerable<object> GetMultiServiceImplementations(Type type)
     {
       // Null entries are filtered out, so callers get only resolved instances.
-      return _serviceProvider.GetServices(type).Where(o => o != null).Select(o => o);
+      return _serviceProvider.GetServices(type).Where(o => o != null);
     }
 
     public IEnumerable<T> GetMultiServiceImplementations<T>()
     {
-      return _serviceProvider.GetServices<T>().Where(o => o != null).Select(o => o);
+      return _serviceProvider.GetServices<T>().Where(o => o != null);
     }
 
     /// <summary>

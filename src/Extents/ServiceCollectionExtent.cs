@@ -12,6 +12,6 @@ public static class ServiceCollectionExtent
   /// </summary>
   public static IEnumerable<T> GetMultiServiceImplementations<T>(this IServiceProvider serviceProvider)
   {
-    return serviceProvider.GetServices<T>().Where(o => o != null).Select(o => o);
+    return serviceProvider.GetServices<T>().Where(o => o != null);
   }
 }
