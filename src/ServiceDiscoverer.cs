@@ -64,11 +64,11 @@ public partial class ServiceDiscoverer
     {
       // One candidate list per generic parameter, each holding non-generic, non-interface types
       // that satisfy all of that parameter's constraints.
-      var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).Select(SearchValidArguments).ToArray();
-      var combinator           = new TypeCombinator(argumentsConstraints);
+      var argumentsCandidates = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).Select(SearchValidArguments).ToArray();
+      var combinator          = new TypeCombinator(argumentsCandidates);
 
       // As for single services, a parameter with no candidate type leaves no combination.
-      if (argumentsConstraints.Any(a => !a.Any())) return;
+      if (argumentsCandidates.Any(a => !a.Any())) return;
 
       var arguments = combinator.GetNext();
 
@@ -142,13 +142,13 @@ public partial class ServiceDiscoverer
 
   private void DiscoveringGenericType(Type type, ServiceLifetime lifetime, bool optional)
   {
-    var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).Select(SearchValidArguments).ToArray();
+    var argumentsCandidates = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).Select(SearchValidArguments).ToArray();
 
     // If any parameter has no candidate type, no closed combination exists, so the type is
     // skipped.
-    if (argumentsConstraints.Any(a => !a.Any())) return;
+    if (argumentsCandidates.Any(a => !a.Any())) return;
 
-    var combinator = new TypeCombinator(argumentsConstraints);
+    var combinator = new TypeCombinator(argumentsCandidates);
 
     var arguments = combinator.GetNext();
 
@@ -188,11 +188,11 @@ public partial class ServiceDiscoverer
 
   private void DiscoveringMultiServiceGenericType(Type type, ServiceLifetime lifetime)
   {
-    var argumentsConstraints = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).Select(SearchValidArguments).ToArray();
-    var combinator           = new TypeCombinator(argumentsConstraints);
+    var argumentsCandidates = type.GetGenericArguments().Select(a => a.GetGenericParameterConstraints()).Select(SearchValidArguments).ToArray();
+    var combinator          = new TypeCombinator(argumentsCandidates);
 
     // As for single services, a parameter with no candidate type leaves no combination.
-    if (argumentsConstraints.Any(a => !a.Any())) return;
+    if (argumentsCandidates.Any(a => !a.Any())) return;
 
     var arguments = combinator.GetNext();
 
@@ -246,21 +246,21 @@ public partial class ServiceDiscoverer
                   .Where(p => !p.IsGenericType && p is not null && !p.IsInterface && !p.IsAbstract && type.IsAssignableFrom(p));
   }
 
-  private Type[] SearchValidArguments(Type[] argumentDefinitions)
+  private Type[] SearchValidArguments(Type[] argumentConstraints)
   {
-    var typeForSearching = new List<Type>();
+    var validArguments = new List<Type>();
 
     foreach (var type in Context.GetAllowedTypesForSearchingServicesImplementations())
     {
       // Constraints are matched also by interface name alone, so a generic constraint like IFoo<T>
       // accepts any type implementing some IFoo<>, regardless of its argument.
-      if (type is null || type.IsGenericType || type.IsInterface || !Array.TrueForAll(argumentDefinitions, t => t.IsAssignableFrom(type) || type.GetInterfaces().Any(i => i.Name == t.Name || i.IsGenericType && i.GetGenericTypeDefinition().Name == t.Name)))
+      if (type is null || type.IsGenericType || type.IsInterface || !Array.TrueForAll(argumentConstraints, t => t.IsAssignableFrom(type) || type.GetInterfaces().Any(i => i.Name == t.Name || i.IsGenericType && i.GetGenericTypeDefinition().Name == t.Name)))
         continue;
 
-      typeForSearching.Add(type);
+      validArguments.Add(type);
     }
 
-    return typeForSearching.ToArray();
+    return validArguments.ToArray();
   }
 
   private void DiscoveringImplementation(Type type, ServiceLifetime lifetime, Type implementation, bool optional)

@@ -8,7 +8,7 @@ namespace Eltavo.Ioc;
 
 public class ServiceRegistry
 {
-  private IServiceCollection _container;
+  private IServiceCollection _serviceCollection;
 
   public IServiceRegistryProvider BuildServiceProvider(bool validateScope = true)
   {
@@ -19,8 +19,8 @@ public class ServiceRegistry
   public IServiceCollection ServiceCollection
   {
     // Created lazily on first access; assigning a collection replaces it for later builds.
-    get => _container ?? (_container = new ServiceCollection());
-    set => _container = value;
+    get => _serviceCollection ?? (_serviceCollection = new ServiceCollection());
+    set => _serviceCollection = value;
   }
 
   private sealed class ServiceRegistryProvider : IServiceRegistryProvider
